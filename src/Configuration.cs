@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text;
 using BepInEx.Configuration;
+using PeakGameMeters;
 using UnityEngine;
 
 namespace BetterPlayerDistance

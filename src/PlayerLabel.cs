@@ -213,7 +213,7 @@ public class PlayerLabel
         if (!shouldBeVisible) return;
 
         // Game name text style.
-        _nameStyle.Apply(_mainText, VanillaNames.GetNameText(_character), showName: true);
+        _nameStyle.Apply(_mainText, VanillaNames.GetNameText(_character), customize: true);
 
         string textContent = "";
         // The default size is used only for icon sizing when NameFontSizeOffset is null.
