@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using BepInEx;
 using BepInEx.Bootstrap;
 using ExitGames.Client.Photon;
@@ -17,6 +18,7 @@ using UnityEngine.UI;
 public class Host
 {
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+    private static readonly Regex RichTags = new Regex("<size=[^>]*>|</size>|<alpha=#[0-9A-Fa-f]{2}>");
 
     private readonly TextWriter _output;
     private BaseUnityPlugin _plugin;
@@ -41,7 +43,7 @@ public class Host
         }
     }
 
-    /// <summary>Runs one command; a bad one prints a line starting with "error:" and changes nothing.</summary>
+    /// <summary>Echoes and runs one command; a bad one prints a line starting with "error:".</summary>
     public void Execute(string line)
     {
         string trimmed = line?.Trim() ?? "";
@@ -97,18 +99,27 @@ public class Host
                 break;
             case "leave":
                 Args(w, 2);
-                Character leaving = Remote(w[1]);
-                GameDriver.Leave(leaving);
+                GameDriver.Leave(Player(w[1]));
                 break;
             case "move":
                 Args(w, 5);
                 Player(w[1]).transform.position = Vec(w, 2);
                 break;
             case "look":
-                Look(w);
+            {
+                Args(w, 7);
+                Camera camera = Camera.main ?? throw new CommandException("there is no main camera");
+                camera.transform.position = Vec(w, 1);
+                camera.transform.LookAt(Vec(w, 4));
                 break;
+            }
             case "down":
-                Down(w);
+                if (w.Length != 2 && w.Length != 3)
+                {
+                    throw new CommandException("usage: down NAME [TIMER]");
+                }
+
+                SetDowned(Player(w[1]), w.Length == 3 ? Mathf.Clamp01(Num(w[2])) : 0f);
                 break;
             case "dead":
                 Args(w, 2);
@@ -132,8 +143,17 @@ public class Host
                 Player(w[1]).refs.afflictions.isStruggling = OnOff(w[2]);
                 break;
             case "talk":
-                Talk(w);
+            {
+                Args(w, 3);
+                IsLookedAt lookedAt = Player(w[1]).GetComponentInChildren<IsLookedAt>(true);
+                if (lookedAt == null || lookedAt.mouth == null)
+                {
+                    throw new CommandException(w[1] + " has no mouth to talk with");
+                }
+
+                lookedAt.mouth.amplitudeIndex = Int(w[2]);
                 break;
+            }
             case "mute":
                 Args(w, 2);
                 AudioLevels.SetPlayerLevel(UserId(Player(w[1])), 0f);
@@ -166,13 +186,7 @@ public class Host
                 break;
             case "wait":
                 Args(w, 2);
-                float seconds = Num(w[1]);
-                if (seconds < 0f)
-                {
-                    throw new CommandException("wait needs a time of 0 or more seconds");
-                }
-
-                EngineLoop.Run(seconds);
+                EngineLoop.Run(Num(w[1]));
                 break;
             case "night":
             case "day":
@@ -236,21 +250,10 @@ public class Host
             throw new CommandException("usage: join NAME X Y Z [host] [bot]");
         }
 
-        bool host = false;
-        bool bot = false;
-        for (int i = 5; i < w.Length; i++)
+        string[] flags = w.Skip(5).Select(f => f.ToLowerInvariant()).ToArray();
+        if (flags.Any(f => f != "host" && f != "bot"))
         {
-            switch (w[i].ToLowerInvariant())
-            {
-                case "host":
-                    host = true;
-                    break;
-                case "bot":
-                    bot = true;
-                    break;
-                default:
-                    throw new CommandException("join takes 'host' or 'bot' after the position, not '" + w[i] + "'");
-            }
+            throw new CommandException("join takes only 'host' and 'bot' after the position");
         }
 
         if (GameDriver.Find(w[1]) != null)
@@ -258,61 +261,8 @@ public class Host
             throw new CommandException("a player named " + w[1] + " is already here");
         }
 
-        Character joined = GameDriver.Join(w[1], Vec(w, 2), host, bot);
+        Character joined = GameDriver.Join(w[1], Vec(w, 2), flags.Contains("host"), flags.Contains("bot"));
         _output.WriteLine(w[1] + " joined as actor " + joined.photonView.Owner.ActorNumber.ToString(Inv));
-    }
-
-    private void Look(string[] w)
-    {
-        Args(w, 7);
-        Transform camera = null;
-        if (MainCamera.instance != null)
-        {
-            camera = MainCamera.instance.transform;
-        }
-        else if (Camera.main != null)
-        {
-            camera = Camera.main.transform;
-        }
-
-        if (camera == null)
-        {
-            throw new CommandException("there is no main camera");
-        }
-
-        Vector3 target = Vec(w, 4);
-        camera.position = Vec(w, 1);
-        if (target == camera.position)
-        {
-            throw new CommandException("the camera cannot look at its own position");
-        }
-
-        camera.LookAt(target);
-    }
-
-    private void Down(string[] w)
-    {
-        if (w.Length != 2 && w.Length != 3)
-        {
-            throw new CommandException("usage: down NAME [TIMER]");
-        }
-
-        Character character = Player(w[1]);
-        character.data.fullyPassedOut = true;
-        character.data.dead = false;
-        character.data.deathTimer = w.Length == 3 ? Mathf.Clamp01(Num(w[2])) : 0f;
-    }
-
-    private void Talk(string[] w)
-    {
-        Args(w, 3);
-        IsLookedAt lookedAt = Player(w[1]).GetComponentInChildren<IsLookedAt>(true);
-        if (lookedAt == null || lookedAt.mouth == null)
-        {
-            throw new CommandException(w[1] + " has no mouth to talk with");
-        }
-
-        lookedAt.mouth.amplitudeIndex = Int(w[2]);
     }
 
     private void Me(string[] w)
@@ -332,9 +282,7 @@ public class Host
         {
             case "down":
                 Args(w, 2);
-                me.data.fullyPassedOut = true;
-                me.data.dead = false;
-                me.data.deathTimer = 0f;
+                SetDowned(me, 0f);
                 break;
             case "revive":
                 Args(w, 2);
@@ -363,6 +311,13 @@ public class Host
             default:
                 throw new CommandException("unknown 'me' command '" + w[1] + "'");
         }
+    }
+
+    private static void SetDowned(Character character, float timer)
+    {
+        character.data.fullyPassedOut = true;
+        character.data.dead = false;
+        character.data.deathTimer = timer;
     }
 
     private static void SetDead(Character character)
@@ -456,8 +411,8 @@ public class Host
                 outline = " outline " + Rgb(material.GetColor(ShaderUtilities.ID_OutlineColor));
             }
 
-            _output.WriteLine("  text \"" + text.text.Replace("\n", " / ") + "\" at " + Pos(node, root)
-                + " size " + text.fontSize.ToString("0.##", Inv)
+            _output.WriteLine("  text \"" + Shown(text) + "\" at " + Pos(node, root)
+                + " size " + text.fontSize.ToString("0.##", Inv) + LineSizes(text)
                 + " font " + (text.font != null ? text.font.name : "none")
                 + " color " + Rgb(text.color) + outline + " alpha " + Alpha(text));
         }
@@ -494,11 +449,40 @@ public class Host
             bool crown = slot.hostStar != null && slot.hostStar.activeInHierarchy;
             bool speaker = slot.audioImage != null && slot.audioImage.enabled
                 && slot.audioImage.gameObject.activeInHierarchy;
-            _output.WriteLine("slot " + i.ToString(Inv) + ": \"" + slot.text.text.Replace("\n", " / ")
+            _output.WriteLine("slot " + i.ToString(Inv) + ": \"" + Shown(slot.text)
                 + "\" alpha " + Alpha(slot.text)
                 + " crown " + (crown ? "on" : "off") + " speaker " + (speaker ? "on" : "off")
                 + " at " + Pos(slot.transform, RootCanvas(slot.text.canvas)));
         }
+    }
+
+    // The text as drawn: the size and alpha tags the layout reads are not shown, lines are joined by " / ".
+    private static string Shown(TMP_Text text)
+    {
+        string shown = text.richText ? RichTags.Replace(text.text, "") : text.text;
+        return shown.Replace("\n", " / ");
+    }
+
+    // With size tags, the point size of each line as last laid out.
+    private static string LineSizes(TMP_Text text)
+    {
+        TMP_TextInfo info = text.textInfo;
+        if (!text.richText || !text.text.Contains("<size=") || text.havePropertiesChanged || info == null)
+        {
+            return "";
+        }
+
+        float[] sizes = new float[info.lineCount];
+        for (int i = 0; i < info.characterCount; i++)
+        {
+            TMP_CharacterInfo c = info.characterInfo[i];
+            if (c.lineNumber >= 0 && c.lineNumber < sizes.Length && c.character != '\n')
+            {
+                sizes[c.lineNumber] = Mathf.Max(sizes[c.lineNumber], c.pointSize);
+            }
+        }
+
+        return " lines " + string.Join(",", sizes.Select(f => f.ToString("0.#", Inv)));
     }
 
     private static Canvas RootCanvas(Canvas canvas)
@@ -556,8 +540,7 @@ public class Host
     {
         if (w.Length != count)
         {
-            throw new CommandException(w[0] + " takes " + (count - 1).ToString(Inv) + " argument(s), got "
-                + (w.Length - 1).ToString(Inv));
+            throw new CommandException(w[0] + " takes " + (count - 1).ToString(Inv) + " argument(s)");
         }
     }
 
@@ -580,26 +563,11 @@ public class Host
         return character;
     }
 
-    private static Character Remote(string name)
-    {
-        Character character = Player(name);
-        if (ReferenceEquals(character, Character.localCharacter))
-        {
-            throw new CommandException(name + " is the local player");
-        }
-
-        return character;
-    }
-
     private static string UserId(Character character)
     {
-        Photon.Realtime.Player owner = character.photonView != null ? character.photonView.Owner : null;
-        if (owner == null || !owner.CustomProperties.TryGetValue("UserID", out object id) || !(id is string text))
-        {
-            throw new CommandException(character.name + " has no UserID");
-        }
-
-        return text;
+        object id = null;
+        character.photonView?.Owner?.CustomProperties.TryGetValue("UserID", out id);
+        return id as string ?? throw new CommandException(character.name + " has no UserID");
     }
 
     private static bool OnOff(string word)
@@ -617,8 +585,7 @@ public class Host
 
     private static float Num(string word)
     {
-        if (!float.TryParse(word, NumberStyles.Float, Inv, out float value) || float.IsNaN(value)
-            || float.IsInfinity(value))
+        if (!float.TryParse(word, NumberStyles.Float, Inv, out float value) || !float.IsFinite(value))
         {
             throw new CommandException("not a number: '" + word + "'");
         }
