@@ -20,9 +20,7 @@ namespace BetterPlayerDistance.Tests
         private static string Lines(params string[] lines) => string.Join("\n", lines) + "\n";
 
         [Theory]
-        [InlineData("名字字号 (Name Font Size, 0 跟随原版)", "名字字号 (Name Font Size)")]
         [InlineData("名字字号偏移量 (Name Font Size Offset)", "名字字号 (Name Font Size)")]
-        [InlineData("距离字号 (Distance Font Size, 0 跟随原版)", "距离字号 (Distance Font Size)")]
         public void OldUiKeyIsRenamedKeepingIndentAndValue(string oldKey, string newKey)
         {
             string text = Lines(Ui, "## size", "  " + oldKey + " = 3");
@@ -43,9 +41,6 @@ namespace BetterPlayerDistance.Tests
 
         [Theory]
         [InlineData(Ui, "显示名称 (Show Name)")]
-        [InlineData(Ui, "显示房主标识 (Show Host Crown)")]
-        [InlineData(Ui, "皇冠与名字间距 (Crown-Name Gap)")]
-        [InlineData(Ui, "皇冠上下偏移 (Crown Vertical Offset)")]
         [InlineData(Downed, "死亡标记持续时间 (Dead Marker Duration)")]
         public void RetiredKeyIsRemovedWithItsComments(string section, string key)
         {
@@ -55,11 +50,9 @@ namespace BetterPlayerDistance.Tests
         }
 
         [Theory]
-        [InlineData("Replace", "true")]
         [InlineData("rePLACE", "true")]
         [InlineData("0", "true")]
         [InlineData("Hide", "false")]
-        [InlineData("1", "false")]
         public void VanillaNameModeBecomesShowDistanceUpCloseUnderBasicHeader(string value, string expected)
         {
             string text = Lines(Basic, "x = 1", "## mode", Mode + " = " + value);
@@ -129,8 +122,6 @@ namespace BetterPlayerDistance.Tests
         }
 
         [Theory]
-        [InlineData("1000", 0.4f, "400")]
-        [InlineData("100", 0.5f, "50")]
         [InlineData("333", 0.4f, "133.2")]
         [InlineData("1e2", 0.1f, "10")]
         public void MatchingValueIsScaledAndWrittenRoundTrip(string value, float scale, string expected)

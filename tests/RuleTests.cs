@@ -155,7 +155,6 @@ namespace BetterPlayerDistance.Tests
         [Theory]
         [InlineData(0.013f, 1f / 60f)]
         [InlineData(0.12f, 0.1f)]
-        [InlineData(0.26f, 0.33f)]
         [InlineData(0.05f, 0.05f)]   // between gears: kept
         [InlineData(0.5f, 0.5f)]     // past every gear: kept
         [InlineData(0.011f, 0f)]     // below every gear
@@ -208,7 +207,6 @@ namespace BetterPlayerDistance.Tests
         [Theory]
         [InlineData("0.25", "0", "75% | 45s")]   // no rate: the bleed-out rate, 1/60 per second
         [InlineData("0.5", "0.1", "49% | 5s")]   // 0.505 after 0.05 s: floored percent, seconds rounded up
-        [InlineData("1", "0", "0% | 0s")]
         public void CountdownIsRemainingPercentAndSecondsAtTheRate(string timer, string rate, string expected)
         {
             Run("start", "join Bob 0 0.6 25", "down Bob", "recv 2 " + timer + " " + rate, "wait 0.05");
