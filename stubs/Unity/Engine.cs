@@ -220,8 +220,6 @@ namespace UnityEngine.SceneManagement
         /// <summary>Stand-in hook, set by the game stand-in: builds the named scene's objects.</summary>
         public static Action<string> BuildScene;
 
-        public static Scene GetActiveScene() => _active;
-
         /// <summary>Destroys every root object not kept by DontDestroyOnLoad, builds the new scene, raises sceneLoaded.</summary>
         public static void LoadScene(string sceneName)
         {

@@ -47,21 +47,5 @@ namespace UnityEngine
             return _clicks.Remove(text);
         }
 
-        public static void BeginVertical()
-        {
-        }
-
-        public static void EndVertical()
-        {
-        }
-
-        public static void BeginHorizontal()
-        {
-        }
-
-        public static void EndHorizontal()
-        {
-        }
-
     }
 }

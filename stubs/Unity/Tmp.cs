@@ -122,7 +122,6 @@ namespace TMPro
 
     public static class ShaderUtilities
     {
-        public static int ID_FaceColor => Shader.PropertyToID("_FaceColor");
         public static int ID_OutlineColor => Shader.PropertyToID("_OutlineColor");
         public static int ID_UnderlayColor => Shader.PropertyToID("_UnderlayColor");
     }

@@ -91,10 +91,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => _children.Count;
-
-        public Transform GetChild(int index) => _children[index];
-
         public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)

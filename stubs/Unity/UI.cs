@@ -80,7 +80,6 @@ namespace UnityEngine
         public float alpha { get; set; } = 1f;
         public bool blocksRaycasts { get; set; } = true;
         public bool interactable { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
     }
 
     public sealed class CanvasRenderer : Component
@@ -118,7 +117,6 @@ namespace UnityEngine.UI
         public ScreenMatchMode screenMatchMode { get; set; } = ScreenMatchMode.MatchWidthOrHeight;
         public float matchWidthOrHeight { get; set; }
         public float scaleFactor { get; set; } = 1f;
-        public float referencePixelsPerUnit { get; set; } = 100f;
 
         internal float ComputeScaleFactor()
         {
