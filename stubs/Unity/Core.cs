@@ -506,9 +506,6 @@ namespace UnityEngine
     {
         private static readonly Dictionary<(Type, string), MethodInfo> _methods = new Dictionary<(Type, string), MethodInfo>();
 
-        /// <summary>(object, message, exception) when a message method throws; a loader can see a failed Awake.</summary>
-        internal static event Action<Object, string, Exception> Failed;
-
         public static MethodInfo Find(Type type, string message)
         {
             if (_methods.TryGetValue((type, message), out MethodInfo m)) return m;
@@ -530,30 +527,22 @@ namespace UnityEngine
         }
 
         /// <summary>Calls through MethodInfo.Invoke so Harmony patches on the method take.</summary>
-        public static bool Call(Object target, string message)
+        public static void Call(Object target, string message)
         {
             MethodInfo m = Find(target.GetType(), message);
-            if (m == null) return true;
+            if (m == null) return;
             try
             {
                 m.Invoke(target, null);
-                return true;
             }
             catch (TargetInvocationException e) when (e.InnerException != null)
             {
-                Report(target, message, e.InnerException);
+                Console.Error.WriteLine(e.InnerException.ToString());
             }
             catch (Exception e)
             {
-                Report(target, message, e);
+                Console.Error.WriteLine(e.ToString());
             }
-            return false;
-        }
-
-        private static void Report(Object target, string message, Exception e)
-        {
-            Console.Error.WriteLine(e.ToString());
-            Failed?.Invoke(target, message, e);
         }
     }
 }
