@@ -43,6 +43,12 @@ namespace BetterPlayerDistance
             Log.LogInfo($"{PluginName} {PluginVersion} loaded.");
         }
 
+        /// <summary>Runs once every plug-in is loaded: hooks TimeTheme before the first night, not at the first label.</summary>
+        private void Start()
+        {
+            _ = ThemeBridge.Installed;
+        }
+
         private void Update()
         {
             // Null when Awake stopped early, for example on a config that failed to migrate.

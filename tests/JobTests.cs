@@ -15,7 +15,7 @@ namespace BetterPlayerDistance.Tests
     {
         private const string Day = "0.875,0.855,0.761";
         private const string Night = "0.651,0.376,0.753";
-        private const string VanillaOutline = "0.180,0.200,0.090";
+        private const string VanillaOutline = "0.196,0.180,0.098";
 
         private void WriteConfig(string text)
         {
@@ -392,15 +392,9 @@ namespace BetterPlayerDistance.Tests
         [Fact]
         public void Job12_TimeThemeNightColoursBlendInAndOut()
         {
-            Run("timetheme", "start", "join Alice 0 0.6 25", "join Bob 0 0.6 30", "down Bob", "wait 1");
+            // Night falls before anybody is in view; the labels made later still take the night colours.
+            Run("timetheme", "start", "wait 0.5", "night", "wait 1", "join Alice 0 0.6 25", "join Bob 0 0.6 30", "down Bob", "wait 1");
             Shown s = Show();
-            Assert.Equal((Day, VanillaOutline), (Label("Alice").Color, Label("Alice").Outline));
-            Assert.Equal(Day, s.On(DownedCanvas).Single().Color);
-
-            Run("night", "wait 0.1");
-            Assert.InRange(Red(Label("Alice").Color), 0.66f, 0.86f);
-            Run("wait 0.2");
-            s = Show();
             Assert.Equal((Night, VanillaOutline), (Label("Alice").Color, Label("Alice").Outline));
             Assert.Equal(Night, s.On(DownedCanvas).Single().Color);
             Assert.Equal(Night, s.Texts.Single(t => t.Canvas == "GUIManager" && t.Text == "Bob").Color);
@@ -412,11 +406,16 @@ namespace BetterPlayerDistance.Tests
             // The downed text's outline is drawn by its shadow copies.
             Assert.Equal("0.180,0.060,0.260", string.Join(",", new[] { shadow.color.r, shadow.color.g, shadow.color.b }.Select(v => v.ToString("0.000", Inv))));
 
-            Run("day", "wait 0.3");
+            Run("day", "wait 0.1");
+            Assert.InRange(Red(Label("Alice").Color), 0.66f, 0.86f);
+            Run("wait 0.2");
             s = Show();
-            Assert.Equal(Day, Label("Alice").Color);
+            // By day a custom night outline leaves the label on the vanilla slot's outline.
+            Shown.Item slot = s.Texts.Single(t => t.Canvas == "GUIManager" && t.Text == "Bob");
+            Assert.Equal((Day, VanillaOutline), (Label("Alice").Color, Label("Alice").Outline));
+            Assert.Equal(VanillaOutline, slot.Outline);
             Assert.Equal(Day, s.On(DownedCanvas).Single().Color);
-            Assert.Equal(Day, s.Texts.Single(t => t.Canvas == "GUIManager" && t.Text == "Bob").Color);
+            Assert.Equal(Day, slot.Color);
         }
     }
 }

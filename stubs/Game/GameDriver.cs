@@ -15,7 +15,8 @@ public static class GameDriver
     public const int SlotCount = 8;
 
     private static readonly Color NameColor = new Color(0.8745f, 0.8549f, 0.7608f, 1f);
-    private static readonly Color NameOutline = new Color(0.18f, 0.2f, 0.09f, 1f);
+    // The game's own value is not known here; the stand-in uses the plug-in's day outline (ThemeBridge.DayOutline).
+    private static readonly Color NameOutline = new Color(0.196f, 0.18f, 0.098f, 1f);
 
     // A remote player outlives scene loads as a Photon player; only its Character object is rebuilt.
     private sealed class Seat
