@@ -369,7 +369,12 @@ namespace BetterPlayerDistance
                 LastUpdate = Time.unscaledTime
             };
 
-            CreateViews(fake);
+            // Without the canvas, LateUpdate makes the views once it exists.
+            if (_canvas != null)
+            {
+                CreateViews(fake);
+            }
+
             _fakeStates.Add(fake);
         }
 
@@ -1489,7 +1494,7 @@ namespace BetterPlayerDistance
                 shadow.raycastTarget = false;
                 shadow.overflowMode = TextOverflowModes.Overflow;
                 shadow.enableWordWrapping = false;
-                shadow.richText = false;
+                shadow.richText = true;
                 // Earlier siblings draw first, so the shadows render behind the main text.
                 shadow.transform.SetAsFirstSibling();
                 shadows.Add(shadow);

@@ -387,6 +387,15 @@ namespace BetterPlayerDistance.Tests
             Assert.Matches("^[0-2]% \\| \\ds$", Show().On(DownedCanvas).Single().Text);
             Run("wait 1.5");
             Assert.Equal("Dead", Show().On(DownedCanvas).Single().Text);
+
+            // A fake spawned before the HUD exists gets its downed text once the HUD is there.
+            GameObject hud = GameObject.Find("GAME/GUIManager");
+            Run("click Clear fakes", "stop");
+            hud.SetActive(false);
+            Run("start", "press Insert", "click Spawn fake player");
+            hud.SetActive(true);
+            Run("wait 0.5");
+            Assert.Matches("^\\d+% \\| \\d+s$", Show().On(DownedCanvas).Single().Text);
         }
 
         [Fact]
