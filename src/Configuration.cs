@@ -95,8 +95,7 @@ namespace BetterPlayerDistance
         public static float ResolveHostCrownOffsetY() => HostCrownOffsetY != null ? HostCrownOffsetY.Value : DefaultHostCrownOffsetY;
 
         /// <summary>
-        /// The fallback is LineSpacingPercent, while the Bind default is a literal 8, so keep the
-        /// two equal.
+        /// LineSpacingPercent is both the Bind default and the fallback before binding.
         /// </summary>
         public static float ResolveLineSpacing() => LineGap != null ? LineGap.Value : LineSpacingPercent;
 
@@ -263,7 +262,7 @@ namespace BetterPlayerDistance
             NameShadowOpacity = config.Bind(CAT_UI, "描边与阴影透明度 (Outline-Shadow Opacity)", 1f,
                 new ConfigDescription("名称和距离的描边、阴影浓度。1 保留原版浓度，0 隐藏描边与阴影。\n不改变文字本身的透明度；整体透明度仍会同时影响文字与阴影。\nName/distance outline and shadow opacity. 1 = original strength; 0 = hidden. Leaves the glyph fill unchanged.",
                     new AcceptableValueRange<float>(0f, 1f)));
-            LineGap = config.Bind(CAT_UI, "名字与距离行距 (Name-Distance Line Gap)", 8f,
+            LineGap = config.Bind(CAT_UI, "名字与距离行距 (Name-Distance Line Gap)", LineSpacingPercent,
                 new ConfigDescription("名字行与距离行之间的额外间距。0 = TMP 默认行距，默认 8 只比默认松一点点。\n注意单位是 TMP 基础字号(36)的百分比，不是名字字号的百分比。\nExtra gap between the name line and the distance line.\n0 = TMP default line spacing; 8 = just a touch looser than default.",
                     new AcceptableValueRange<float>(0f, 100f)));
             // 默认开启；没装 TimeTheme 时本项无任何效果。详见 ThemeBridge.cs。

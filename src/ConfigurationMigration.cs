@@ -114,7 +114,7 @@ namespace BetterPlayerDistance
                         v == "0";
                     inserted = new List<string>
                     {
-                        "贴近是否显示距离 (Show Distance Up Close) = " +
+                        CloseDistanceKey + " = " +
                             (both ? "true" : "false") + end
                     };
                 }

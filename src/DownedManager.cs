@@ -123,7 +123,7 @@ namespace BetterPlayerDistance
         private const float FadeDuration = 0.6f;
         private const float DownedTotalSeconds = 60f;
 
-        private static float DeadMarkerDuration => 10f;
+        private static float DeadMarkerDuration => Configuration.FixedDownedDeadMarkerDuration;
 
 
         /// <summary>
@@ -605,7 +605,7 @@ namespace BetterPlayerDistance
         {
             int percent = Mathf.FloorToInt(
                 Mathf.Clamp01(1f - timer) * 100f);
-            float effectiveRate = rate > 0.0001f ? rate : 1f / 60f;
+            float effectiveRate = rate > 0.0001f ? rate : 1f / DownedTotalSeconds;
             int seconds = Mathf.CeilToInt(
                 percent / 100f / effectiveRate);
 
@@ -880,10 +880,10 @@ namespace BetterPlayerDistance
                 screen = Vector2.up;
             }
 
-            // The inset is DownedTotalSeconds used as pixels, clamped to 10 and 45% of the shorter
-            // screen side. Example: at 1920x1080 it is 60, which gives halfX 900 and halfY 480.
+            // The inset is the fixed edge margin, clamped to 10 and 45% of the shorter screen side.
+            // Example: at 1920x1080 it is 60, which gives halfX 900 and halfY 480.
             float inset = Mathf.Clamp(
-                DownedTotalSeconds,
+                Configuration.FixedDownedEdgeMargin,
                 10f,
                 Mathf.Min(Screen.width, Screen.height) * 0.45f);
             float halfX = Screen.width * 0.5f - inset;
@@ -1034,7 +1034,7 @@ namespace BetterPlayerDistance
                 : Configuration.FixedShadowColor;
             // The shadow opacity is 0.8 of the breathing alpha, whatever alpha the configured
             // colour had.
-            shadow.a = 0.8f;
+            shadow.a = Configuration.FixedShadowAlpha;
             Color mainColor = colorOverride.HasValue
                 ? WithAlpha(colorOverride.Value, alpha)
                 : WithAlpha(Configuration.MainTextColor, alpha);
@@ -1063,8 +1063,8 @@ namespace BetterPlayerDistance
         {
             // 1.5s breathing cycle (alpha 0.6 -> 1.0) that speeds up
             // slightly as the remaining time runs out
-            const float period = 1.5f;
-            float low = 0.6f;
+            const float period = Configuration.FixedDownedBreathPeriod;
+            float low = Configuration.FixedDownedBreathMinAlpha;
             float high = 1f;
             // Speed rises from 1 to 1.5 as the timer runs out, so one cycle shortens from 1.5 s to
             // 1 s. The phase accumulates, so changing the speed never makes alpha jump. Each call
@@ -1251,8 +1251,7 @@ namespace BetterPlayerDistance
                 maxRadius = 58f; // fallback if the texture was not readable
             }
 
-            const float inner = 40f;
-            _ringScale = maxRadius / inner;
+            _ringScale = maxRadius / RingTexInner;
 
             _ringTexture = new Texture2D(128, 128, TextureFormat.RGBA32, false);
             _ringTexture.filterMode = FilterMode.Bilinear;
@@ -1270,15 +1269,14 @@ namespace BetterPlayerDistance
         private void RebuildRing()
         {
             float center = 64f;
-            float inner = 40f;
             float width = Configuration.DownedRingWidth != null
                 ? Configuration.DownedRingWidth.Value : 12f;
             // Recording the applied width stops LateUpdate from rebuilding again next frame.
             _ringWidthApplied = width;
 
             float extra = Mathf.Clamp(
-                width / 100f * 128f / _ringScale, 1f, center - 1f - inner);
-            float maxRadius = inner + extra;
+                width / 100f * 128f / _ringScale, 1f, center - 1f - RingTexInner);
+            float maxRadius = RingTexInner + extra;
 
             Color32[] pixels = new Color32[128 * 128];
 
@@ -1293,7 +1291,7 @@ namespace BetterPlayerDistance
                     // Each edge fades over one texel, which gives the ring anti-aliased inner and
                     // outer edges.
                     float coverage =
-                        Mathf.Clamp01(r - inner) *
+                        Mathf.Clamp01(r - RingTexInner) *
                         Mathf.Clamp01(maxRadius - r);
 
                     pixels[y * 128 + x] = new Color32(
@@ -1478,7 +1476,7 @@ namespace BetterPlayerDistance
             text.richText = true;
 
             // Eight shadows match the eight ShadowOffsets.
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < ShadowOffsets.Length; i++)
             {
                 GameObject shadowObject = new GameObject(
                     name + "Shadow" + i,

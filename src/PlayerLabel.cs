@@ -318,7 +318,7 @@ public class PlayerLabel
             // Fake players (no vanilla state): simulate the look-at range and angle.
             float fallbackDistance = IsLookedAt.VisibilityDistance;
             // An unset or near-zero look-at distance falls back to 8.
-            if (fallbackDistance <= 0.01f) fallbackDistance = 8f;
+            if (fallbackDistance <= 0.01f) fallbackDistance = SimFallbackDistance;
             inRange = distance < fallbackDistance;
             float angle = Vector3.Angle(
                 _mainCam.transform.forward,
@@ -326,7 +326,7 @@ public class PlayerLabel
             // The angle limit widens as the player gets closer. It is 45° at the edge of range and
             // 90° at distance 0. For example, with a range of 8 and a distance of 4, the limit is
             // 45 + 0.5 × 45 = 67.5°.
-            locked = inRange && angle < 45f + (fallbackDistance - distance) / fallbackDistance * (45f / 1f);
+            locked = inRange && angle < SimAngle + (fallbackDistance - distance) / fallbackDistance * SimAngleDistRatio;
             hasVanillaState = true;
         }
 
@@ -416,7 +416,7 @@ public class PlayerLabel
         else
         {
             // Without a usable pixel size or scale, the icon is 95% of the name font size.
-            targetPixelSize = nameSize * 0.95f;
+            targetPixelSize = nameSize * Configuration.HostCrownSizeRatio;
         }
 
         float gap = Configuration.ResolveHostCrownGap() * unitRatio;
@@ -476,7 +476,7 @@ public class PlayerLabel
         }
         else
         {
-            targetPixelSize = nameSize * 0.95f;
+            targetPixelSize = nameSize * Configuration.HostCrownSizeRatio;
         }
 
         Vector2 size = new Vector2(targetPixelSize * (sprite.rect.width / sprite.rect.height), targetPixelSize);
