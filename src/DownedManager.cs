@@ -492,7 +492,7 @@ namespace BetterPlayerDistance
             float timer = DeathTimerSync.GetTimer(
                 character,
                 Mathf.Clamp01(character.data.deathTimer));
-            float r = DeathTimerSync.GetRate(character);
+            float rate = DeathTimerSync.GetRate(character);
 
             // small backward jumps are ignored so the shown timer never jumps back
             if (timer < state.ShownTimer && state.ShownTimer - timer < 0.2f)
@@ -513,7 +513,7 @@ namespace BetterPlayerDistance
             float alpha = BreathAlpha(state, 1f - timer);
             string text = recentlyDead
                 ? Configuration.GetStatusText(true)
-                : BuildCountdown(timer, r);
+                : BuildCountdown(timer, rate);
             string percentText = recentlyDead ? null : BuildPercent(timer);
             EnsureViews(state);
             // Views are ensured before fading in, so both canvas groups exist for UpdateLabel and
@@ -532,7 +532,7 @@ namespace BetterPlayerDistance
             // visible, and has its name shown by the overlay or by the game at alpha above 0.01.
             if (!recentlyDead && _camera != null &&
                 VanillaNames.TryGetNearState(character,
-                    out bool visible, out bool canvasOn) && visible &&
+                    out bool near, out _) && near &&
                 (Plugin.Overlay != null && Plugin.Overlay.IsNameShownFor(character.gameObject) ||
                  VanillaNames.GetAlpha(character) > 0.01f))
             {
@@ -778,13 +778,13 @@ namespace BetterPlayerDistance
                 float statusWidth = state.LabelText
                     .GetPreferredValues(shadowText).x;
 
-                float oy = -1.5f;
+                float iconY = -1.5f;
                 // With a name line above, the icon moves down by half the extra height so it lines
                 // up with the status line.
                 if (showName)
                 {
                     // visually center the whole 2-line block around anchor
-                    oy -= (state.LabelText.GetPreferredValues(labelText).y -
+                    iconY -= (state.LabelText.GetPreferredValues(labelText).y -
                            state.LabelText.GetPreferredValues(shadowText).y) * 0.5f;
                 }
                 float iconSize = Configuration.DownedIconSize.Value;
@@ -792,7 +792,7 @@ namespace BetterPlayerDistance
                 state.LabelIcon.sizeDelta = new Vector2(iconSize, iconSize);
                 state.LabelIcon.anchoredPosition = new Vector2(
                     -(statusWidth * 0.5f + iconSize * 0.5f + 5f),
-                    oy);
+                    iconY);
 
                 // The ring is drawn larger than the icon by _ringScale so it encloses the icon's
                 // silhouette.

@@ -360,8 +360,8 @@ namespace BetterPlayerDistance
         {
             PlayerName pn = ResolveSlot(character);
             UIPlayerNames names = GUIManager.instance != null ? GUIManager.instance.playerNames : null;
-            Sprite[] sp = names != null ? names.audioSprites : null;
-            if (pn == null || sp == null || sp.Length == 0)
+            Sprite[] sprites = names != null ? names.audioSprites : null;
+            if (pn == null || sprites == null || sprites.Length == 0)
                 return null;
 
             // An owner whose level is exactly 0 gets the muted sprite before amplitude is checked.
@@ -378,13 +378,13 @@ namespace BetterPlayerDistance
                 // Speaking refills the timeout to its maximum.
                 timeout = names.audioImageTimeoutMax;
                 // times 2, like the vanilla voice-low bucketing
-                return sp[Mathf.Clamp(amplitude * 2, 0, sp.Length - 1)];
+                return sprites[Mathf.Clamp(amplitude * 2, 0, sprites.Length - 1)];
             }
 
-            // When silent, the current sprite is kept until the timeout runs out, then sp[0] is
-            // shown. With no current sprite, sp[0] is shown at once.
+            // When silent, the current sprite is kept until the timeout runs out, then sprites[0]
+            // is shown. With no current sprite, sprites[0] is shown at once.
             timeout -= Time.deltaTime;
-            return timeout > 0f && current != null ? current : sp[0];
+            return timeout > 0f && current != null ? current : sprites[0];
         }
 
         private static bool TryGetSpeakerUserId(Character character, out string userId)

@@ -92,7 +92,7 @@ namespace BetterPlayerDistance
                 : (target.font != null ? target.font.material : null);
             // Theme outline colour is used only when customizing, the theme is active and
             // NightOutline is not FollowVanilla.
-            bool fs = customize && ThemeBridge.IsActive
+            bool useThemeOutline = customize && ThemeBridge.IsActive
                 && Configuration.NightOutline != null
                 && Configuration.NightOutline.Value != NightOutlineEnum.FollowVanilla;
 
@@ -106,19 +106,19 @@ namespace BetterPlayerDistance
                 }
                 // Shadow opacity scales the alpha of the outline and underlay. Outline alpha 0.8
                 // with opacity 0.5 gives 0.4. Without customizing, alpha stays as in the source.
-                float f = customize && Configuration.NameShadowOpacity != null
+                float shadowOpacity = customize && Configuration.NameShadowOpacity != null
                     ? Configuration.NameShadowOpacity.Value : 1f;
                 if (mat.HasProperty(ShaderUtilities.ID_OutlineColor))
                 {
-                    var o = fs ? ThemeBridge.OutlineColor : mat.GetColor(ShaderUtilities.ID_OutlineColor);
-                    o.a *= f;
-                    _material.SetColor(ShaderUtilities.ID_OutlineColor, o);
+                    var outline = useThemeOutline ? ThemeBridge.OutlineColor : mat.GetColor(ShaderUtilities.ID_OutlineColor);
+                    outline.a *= shadowOpacity;
+                    _material.SetColor(ShaderUtilities.ID_OutlineColor, outline);
                 }
                 if (mat.HasProperty(ShaderUtilities.ID_UnderlayColor))
                 {
-                    var u = mat.GetColor(ShaderUtilities.ID_UnderlayColor);
-                    u.a *= f;
-                    _material.SetColor(ShaderUtilities.ID_UnderlayColor, u);
+                    var underlay = mat.GetColor(ShaderUtilities.ID_UnderlayColor);
+                    underlay.a *= shadowOpacity;
+                    _material.SetColor(ShaderUtilities.ID_UnderlayColor, underlay);
                 }
                 if (target.fontSharedMaterial != _material)
                     target.fontSharedMaterial = _material;
@@ -174,7 +174,7 @@ namespace BetterPlayerDistance
         private bool _hadTargets = false;
         private bool _shouldShowLabels = false;
 
-        private float _hideTimeTimestamp = 0f;
+        private float _hideTimestamp = 0f;
         private bool _initialized = false;
         private TriggerModeEnum _lastTriggerMode;
         private bool _alwaysOnUserHidden = false;
@@ -231,7 +231,7 @@ namespace BetterPlayerDistance
             VanillaNameSuppressor.ClearFontSizeCache();
             VanillaNames.Clear();
             _alwaysOnUserHidden = false;
-            _hideTimeTimestamp = 0f;
+            _hideTimestamp = 0f;
             _needRescan = true;
         }
 
@@ -348,18 +348,18 @@ namespace BetterPlayerDistance
 
             string nickname = Tracking.ExtractDisplayName(c.name);
             // Labels follow this child when it exists and the root transform otherwise.
-            Transform trackTarget = c.transform.Find("Scout/Misc/CharacterLight");
-            var trackT = trackTarget != null ? trackTarget : c.transform;
-            RegisterGenericTarget(c.gameObject, trackT, nickname, c);
+            Transform light = c.transform.Find("Scout/Misc/CharacterLight");
+            var trackTarget = light != null ? light : c.transform;
+            RegisterGenericTarget(c.gameObject, trackTarget, nickname, c);
         }
 
         public void RegisterFakeTarget(GameObject root, string customName)
         {
             if (!_initialized) TryInitialize();
             if (root == null) return;
-            Transform trackTarget = root.transform.Find("Scout/Misc/CharacterLight");
-            var trackT = trackTarget != null ? trackTarget : root.transform;
-            RegisterGenericTarget(root, trackT, customName, null);
+            Transform light = root.transform.Find("Scout/Misc/CharacterLight");
+            var trackTarget = light != null ? light : root.transform;
+            RegisterGenericTarget(root, trackTarget, customName, null);
         }
 
         private void RegisterGenericTarget(GameObject owner, Transform trackTarget, string displayName, Character character)
@@ -370,12 +370,12 @@ namespace BetterPlayerDistance
             if (_activeLabels.ContainsKey(id)) return;
             if (_currentFont == null) InitializeFonts();
 
-            GameObject labelobj = UnityEngine.Object.Instantiate(_labelPrefab, _canvasTransform);
-            labelobj.SetActive(true);
+            GameObject labelObj = UnityEngine.Object.Instantiate(_labelPrefab, _canvasTransform);
+            labelObj.SetActive(true);
             // Layer 5 is Unity's UI layer. The canvas and prefab use it too.
-            SetLayerRecursively(labelobj, 5);
+            SetLayerRecursively(labelObj, 5);
 
-            var newLabel = new PlayerLabel(trackTarget, labelobj, _currentFont, displayName, character);
+            var newLabel = new PlayerLabel(trackTarget, labelObj, _currentFont, displayName, character);
             _activeLabels.Add(id, newLabel);
         }
 
@@ -407,7 +407,7 @@ namespace BetterPlayerDistance
             // the new mode starts hidden.
             if (currentMode != _lastTriggerMode)
             {
-                _hideTimeTimestamp = 0f;
+                _hideTimestamp = 0f;
                 _shouldShowLabels = false;
                 _alwaysOnUserHidden = false;
                 _lastTriggerMode = currentMode;
@@ -431,12 +431,12 @@ namespace BetterPlayerDistance
                     float duration = Configuration.ToggleDuration != null ? Configuration.ToggleDuration.Value : 10f;
                     // Pressing while labels are up hides them at once; pressing while hidden shows
                     // them for the configured duration (10 s by default).
-                    if (Time.time < _hideTimeTimestamp)
-                        _hideTimeTimestamp = Time.time;
+                    if (Time.time < _hideTimestamp)
+                        _hideTimestamp = Time.time;
                     else
-                        _hideTimeTimestamp = Time.time + duration;
+                        _hideTimestamp = Time.time + duration;
                 }
-                _shouldShowLabels = Time.time < _hideTimeTimestamp;
+                _shouldShowLabels = Time.time < _hideTimestamp;
             }
             else
             {
@@ -447,11 +447,11 @@ namespace BetterPlayerDistance
                     // and on release it is set to keepTime. With keepTime 1, holding at t=5 gives
                     // 6.1, and releasing at t=7 keeps labels until t=8.
                     if (Input.GetKey(Configuration.ToggleKey.Value))
-                        _hideTimeTimestamp = Time.time + keepTime + 0.1f;
+                        _hideTimestamp = Time.time + keepTime + 0.1f;
                     else if (Input.GetKeyUp(Configuration.ToggleKey.Value))
-                        _hideTimeTimestamp = Time.time + keepTime;
+                        _hideTimestamp = Time.time + keepTime;
                 }
-                _shouldShowLabels = Time.time < _hideTimeTimestamp;
+                _shouldShowLabels = Time.time < _hideTimestamp;
             }
         }
 
