@@ -897,7 +897,7 @@ namespace BetterPlayerDistance
                 halfY / Mathf.Max(0.001f, Mathf.Abs(screen.y)));
 
             state.EdgeRoot.transform.position =
-                (Vector3)(center + screen * scale);
+                center + screen * scale;
             state.EdgeRoot.SetActive(true);
             state.EdgeGroup.alpha = state.Fade;
 
@@ -1310,7 +1310,7 @@ namespace BetterPlayerDistance
         private Texture2D LoadIconTexture(string base64)
         {
             Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            UnityEngine.ImageConversion.LoadImage(texture, Convert.FromBase64String(base64), false);
+            ImageConversion.LoadImage(texture, Convert.FromBase64String(base64), false);
             texture.filterMode = FilterMode.Bilinear;
             return texture;
         }

@@ -247,9 +247,9 @@ public class PlayerLabel
             {
                 // Invariant formatting writes a size like 16.5 with a dot in any culture.
                 textContent += FormattableString.Invariant($"<size={currentNameSize}>{_displayName}</size>");
-                if (showDist) textContent += "\n";
                 if (showDist)
                 {
+                    textContent += "\n";
                     // The alpha tag is added only when the line is partly faded. For example, byte
                     // 128 writes "<alpha=#80>". It is reset to #FF afterwards.
                     if (distAlphaByte < 0xFF)

@@ -1,15 +1,9 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using Photon.Pun;
-using Photon.Realtime;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using ExitGames.Client.Photon;
 using System.Reflection;
 
 namespace BetterPlayerDistance
@@ -498,7 +492,7 @@ namespace BetterPlayerDistance
                     // The private field is tried first and the public property second. Any failure
                     // here is ignored.
                     var warningsDisabledField = typeof(TMP_Settings).GetField("m_warningsDisabled",
-                        System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                        BindingFlags.NonPublic | BindingFlags.Instance);
                     if (warningsDisabledField != null)
                     {
                         warningsDisabledField.SetValue(settings, true);
@@ -506,7 +500,7 @@ namespace BetterPlayerDistance
                     }
                     else
                     {
-                        var prop = typeof(TMP_Settings).GetProperty("warningsDisabled", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static);
+                        var prop = typeof(TMP_Settings).GetProperty("warningsDisabled", BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
                         if (prop != null && prop.CanWrite) prop.SetValue(settings, true);
                     }
                 }
