@@ -1,4 +1,6 @@
+using ExitGames.Client.Photon;
 using Photon.Pun;
+using Photon.Realtime;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -157,8 +159,8 @@ namespace BetterPlayerDistance
             // A falling timer is sent as rate 0.
             _payload[1] = SnapRate(Mathf.Max(0f, rate));
             PhotonNetwork.RaiseEvent(EventCode, _payload,
-                new Photon.Realtime.RaiseEventOptions { Receivers = Photon.Realtime.ReceiverGroup.Others },
-                bucketChanged || _forceSend ? ExitGames.Client.Photon.SendOptions.SendReliable : ExitGames.Client.Photon.SendOptions.SendUnreliable);
+                new RaiseEventOptions { Receivers = ReceiverGroup.Others },
+                bucketChanged || _forceSend ? SendOptions.SendReliable : SendOptions.SendUnreliable);
             _forceSend = false;
         }
 
@@ -204,9 +206,9 @@ namespace BetterPlayerDistance
             public float ReceivedAt;
         }
         // Remote listener; stores the sender's sample unless it is a small backward step from a fresh one.
-        private sealed class Listener : Photon.Realtime.IOnEventCallback
+        private sealed class Listener : IOnEventCallback
         {
-            public void OnEvent(ExitGames.Client.Photon.EventData photonEvent)
+            public void OnEvent(EventData photonEvent)
             {
                 if (photonEvent.Code != EventCode) return;
                 float[] payload = photonEvent.CustomData as float[];

@@ -1,4 +1,5 @@
 using HarmonyLib;
+using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -143,15 +144,15 @@ namespace BetterPlayerDistance
         /// <summary>
         /// Keyed by the TextMeshProUGUI instance id, one entry per resized label.
         /// </summary>
-        private readonly static System.Collections.Generic.Dictionary<int, NameSizeState>
-            _fontSizeStates = new System.Collections.Generic.Dictionary<int, NameSizeState>();
+        private readonly static Dictionary<int, NameSizeState>
+            _fontSizeStates = new Dictionary<int, NameSizeState>();
 
         /// <summary>
         /// Keyed by the crown RectTransform instance id. Each value is the ratio last applied to
         /// that crown's scale, present only while the crown is resized.
         /// </summary>
-        private readonly static System.Collections.Generic.Dictionary<int, float>
-            _crownScaleRatios = new System.Collections.Generic.Dictionary<int, float>();
+        private readonly static Dictionary<int, float>
+            _crownScaleRatios = new Dictionary<int, float>();
 
         /// <summary>
         /// Every label shares the one baseline. The fallback is returned only until a baseline has
@@ -166,7 +167,7 @@ namespace BetterPlayerDistance
         /// Divides the resize back out of the measured size. Example: height 20 × lossy 1.5 = 30
         /// px; with ratio 1.25 this returns 24. Crowns without an entry use ratio 1.
         /// </summary>
-        public static float GetOriginalCrownPixelSize(UnityEngine.UI.Image image)
+        public static float GetOriginalCrownPixelSize(Image image)
         {
             if (image == null)
                 return 0f;

@@ -1,3 +1,8 @@
+using ExitGames.Client.Photon;
+using Photon.Pun;
+using Photon.Realtime;
+using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -11,20 +16,20 @@ namespace BetterPlayerDistance
         /// _slots and _lookedAt are keyed by the character's GameObject instance id. The other maps
         /// and the set are keyed by the PlayerName instance id.
         /// </summary>
-        private readonly static System.Collections.Generic.Dictionary<int, PlayerName> _slots =
-            new System.Collections.Generic.Dictionary<int, PlayerName>();
+        private readonly static Dictionary<int, PlayerName> _slots =
+            new Dictionary<int, PlayerName>();
 
-        private readonly static System.Collections.Generic.Dictionary<int, IsLookedAt> _lookedAt =
-            new System.Collections.Generic.Dictionary<int, IsLookedAt>();
+        private readonly static Dictionary<int, IsLookedAt> _lookedAt =
+            new Dictionary<int, IsLookedAt>();
 
-        private readonly static System.Collections.Generic.Dictionary<int, bool> _requestedVisibility =
-            new System.Collections.Generic.Dictionary<int, bool>();
+        private readonly static Dictionary<int, bool> _requestedVisibility =
+            new Dictionary<int, bool>();
 
-        private readonly static System.Collections.Generic.Dictionary<int, int> _firstReadyFrames =
-            new System.Collections.Generic.Dictionary<int, int>();
+        private readonly static Dictionary<int, int> _firstReadyFrames =
+            new Dictionary<int, int>();
 
-        private readonly static System.Collections.Generic.HashSet<int> _anchorReady =
-            new System.Collections.Generic.HashSet<int>();
+        private readonly static HashSet<int> _anchorReady =
+            new HashSet<int>();
 
         /// <summary>
         /// Counts cached slots. Stale entries remain until ResolveSlot next checks them.
@@ -65,7 +70,7 @@ namespace BetterPlayerDistance
             if (_firstReadyFrames.ContainsKey(instanceId))
                 return;
 
-            TMPro.TextMeshProUGUI text = name.text;
+            TextMeshProUGUI text = name.text;
             if (text != null && !string.IsNullOrWhiteSpace(text.text))
                 _firstReadyFrames[instanceId] = Time.frameCount;
         }
@@ -122,7 +127,7 @@ namespace BetterPlayerDistance
         public static float GetNamePixelSize(Character character)
         {
             PlayerName pn = ResolveSlot(character);
-            TMPro.TextMeshProUGUI text = pn != null ? pn.text : null;
+            TextMeshProUGUI text = pn != null ? pn.text : null;
             if (text == null)
                 return 0f;
 
@@ -146,7 +151,7 @@ namespace BetterPlayerDistance
                 return 0f;
             for (int i = 0; i < labels.Length; i++)
             {
-                TMPro.TextMeshProUGUI text = labels[i] != null ? labels[i].text : null;
+                TextMeshProUGUI text = labels[i] != null ? labels[i].text : null;
                 // Labels with no size yet are skipped.
                 if (text == null || text.fontSize <= 0f)
                     continue;
@@ -157,7 +162,7 @@ namespace BetterPlayerDistance
             return 0f;
         }
 
-        private static float EffectiveOriginalFontSize(TMPro.TextMeshProUGUI t)
+        private static float EffectiveOriginalFontSize(TextMeshProUGUI t)
         {
             if (t == null)
                 return 0f;
@@ -166,7 +171,7 @@ namespace BetterPlayerDistance
 
         public static float ResolveNameFontSize(Character character, float outputScale)
         {
-            TMPro.TextMeshProUGUI text = GetNameText(character);
+            TextMeshProUGUI text = GetNameText(character);
             float lossyY = text != null ? Mathf.Abs(text.rectTransform.lossyScale.y) : 1f;
             // When no text is found, 0 is passed as the size and 1 as the scale.
             return Configuration.ResolveNameFontSize(
@@ -175,7 +180,7 @@ namespace BetterPlayerDistance
 
         public static float GetNameSizeRatio(Character character)
         {
-            TMPro.TextMeshProUGUI text = GetNameText(character);
+            TextMeshProUGUI text = GetNameText(character);
             // Falls back to 16 when no label text exists at all. A non-positive size yields ratio
             // 1.
             float original = text != null ? EffectiveOriginalFontSize(text) : 16f;
@@ -185,7 +190,7 @@ namespace BetterPlayerDistance
             return Configuration.ApplyNameFontSizeOffset(original) / original;
         }
 
-        public static TMPro.TextMeshProUGUI GetNameText(Character character = null)
+        public static TextMeshProUGUI GetNameText(Character character = null)
         {
             // If the character's slot is unresolved, the first label with text is returned
             // instead, which may belong to another player.
@@ -217,7 +222,7 @@ namespace BetterPlayerDistance
             screenAnchor = Vector3.zero;
             usesBaseline = false;
             PlayerName pn = ResolveSlot(character);
-            TMPro.TextMeshProUGUI text = pn != null ? pn.text : null;
+            TextMeshProUGUI text = pn != null ? pn.text : null;
             if (text == null)
                 return false;
 
@@ -390,9 +395,9 @@ namespace BetterPlayerDistance
         private static bool TryGetSpeakerUserId(Character character, out string userId)
         {
             userId = null;
-            Photon.Pun.PhotonView photonView = character != null ? character.photonView : null;
-            Photon.Realtime.Player owner = photonView != null ? photonView.Owner : null;
-            ExitGames.Client.Photon.Hashtable properties = owner?.CustomProperties;
+            PhotonView photonView = character != null ? character.photonView : null;
+            Player owner = photonView != null ? photonView.Owner : null;
+            Hashtable properties = owner?.CustomProperties;
             if (properties == null || !properties.TryGetValue("UserID", out object value))
                 return false;
             userId = value as string;
