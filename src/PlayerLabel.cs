@@ -13,7 +13,7 @@ public class PlayerLabel
     private string _displayName;
     private bool _hasLoggedUpdateError;
     private Camera _mainCam;
-    private const float FADE_TIME = 0.4f;
+    private const float FadeTime = 0.4f;
     private const float VanillaFadeSpeed = 5f;
     private readonly Character _character;
 
@@ -195,9 +195,9 @@ public class PlayerLabel
             return;
         }
 
-        float fadeSpeed = 2.5f;
+        float fadeSpeed = 1f / FadeTime;
         float targetFade = (Configuration.GlobalOpacity != null && visibilityCondition) ? Configuration.GlobalOpacity.Value : 0f;
-        // 2.5 per second takes 0.4 s to go from 0 to 1.
+        // 2.5 per second takes FadeTime, 0.4 s, to go from 0 to 1.
         _fadeAlpha = Mathf.MoveTowards(_fadeAlpha, targetFade, fadeSpeed * Time.deltaTime);
 
         // Compose with the near/distance rules and the game's own name plate alpha
@@ -348,8 +348,8 @@ public class PlayerLabel
         }
 
         // 5 per second gives a full transition in 0.2 s.
-        _nearRuleAlpha = Mathf.MoveTowards(_nearRuleAlpha, nameAlpha, Time.deltaTime * 5f);
-        _distanceAlpha = Mathf.MoveTowards(_distanceAlpha, distanceAlpha, Time.deltaTime * 5f);
+        _nearRuleAlpha = Mathf.MoveTowards(_nearRuleAlpha, nameAlpha, Time.deltaTime * VanillaFadeSpeed);
+        _distanceAlpha = Mathf.MoveTowards(_distanceAlpha, distanceAlpha, Time.deltaTime * VanillaFadeSpeed);
     }
 
     private float _appliedLineSpacing = float.MinValue;
